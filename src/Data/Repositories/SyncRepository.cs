@@ -1,0 +1,48 @@
+using Dapper;
+using MitaRix.DesktopPos.Core.Models;
+using Microsoft.Data.Sqlite;
+
+namespace MitaRix.DesktopPos.Data.Repositories;
+
+/// <summary>
+/// Outbox row for one sale; Dapper fills it by matching column names to these property names, so
+/// renaming a property breaks the mapping.
+/// </summary>
+public class OutboxSaleDto
+{
+    public string IdempotencyKey {get;set;} = string.Empty;
+    public string ReceiptNo {get;set;} = string .Empty;
+    public string? StudentId {get;set;}
+    public string? CardUid {get;set;}
+    public decimal TotalAmount {get;set;}
+    public string PaymentType {get;set;} = string .Empty;
+    public decimal CashGiven {get;set;}
+    public decimal ChangeAmount {get;set;}
+    /// <summary>
+    /// Held as text, not DateTime, so the value passes through exactly as read.
+    /// </summary>
+    public string SoldAtUtc {get;set;} = string.Empty;
+    public int SyncStatus {get;set;}
+
+    /// <summary>
+    /// Starts empty rather than null, so a sale loaded without its items can still be iterated.
+    /// </summary>
+    public List<OutboxSaleItemDto> Items {get;set;} = new();
+    }
+
+public class OutboxRefundDto
+{
+    /// <summary>
+    /// Ties the refund to the sale it reverses.
+    /// </summary>
+    public Guid SaleId {get;set;}
+    public string? StudentId {get;set;}
+    public decimal RefundedAmount {get;set;}
+    public string IdempotencyKey {get;set;} = string.Empty;
+    public string ReceiptNo {get;set;} = string.Empty;
+    public string PaymentType {get;set;} = string.Empty;
+    public string CashierUserName {get;set;} = string.Empty;
+    public string Reason {get;set;} = string.Empty;
+    public string CreatedAtUtc {get;set;} = string.Empty;
+    public int SyncStatus {get;set;}
+}
