@@ -1,5 +1,4 @@
 using Dapper;
-using MitaRix.DesktopPos.Core.Models;
 using Microsoft.Data.Sqlite;
 
 namespace MitaRix.DesktopPos.Data.Repositories;
@@ -29,6 +28,36 @@ public class OutboxSaleDto
     /// </summary>
     public List<OutboxSaleItemDto> Items {get;set;} = new();
     }
+
+/// <summary>
+/// One OutboxSaleItems row. ProductId stays text, as stored; SyncEngine parses it.
+/// </summary>
+public class OutboxSaleItemDto
+{
+    public string Id {get;set;} = string.Empty;
+    public string SaleIdempotencyKey {get;set;} = string.Empty;
+    public string ProductId {get;set;} = string.Empty;
+    public string ProductName {get;set;} = string.Empty;
+    public decimal UnitPrice {get;set;}
+    public int Quantity {get;set;}
+    public decimal LineTotal {get;set;}
+}
+
+/// <summary>
+/// One OutboxTopUps row; a negative Amount is an offline deduct.
+/// </summary>
+public class OutboxTopUpDto
+{
+    public string IdempotencyKey {get;set;} = string.Empty;
+    public string ReceiptNo {get;set;} = string.Empty;
+    public string StudentId {get;set;} = string.Empty;
+    public string? CardUid {get;set;}
+    public decimal Amount {get;set;}
+    public string PaymentMethod {get;set;} = string.Empty;
+    public string? Note {get;set;}
+    public string CreatedAtUtc {get;set;} = string.Empty;
+    public int SyncStatus {get;set;}
+}
 
 public class OutboxRefundDto
 {
