@@ -149,6 +149,9 @@ public class OutboxRepository : IOutboxRepository
         // the method returns false. The argument is matched against IdempotencyKey.
         const string sql = "UPDATE OutboxSales SET SyncStatus = 2 WHERE IdempotencyKey = @Key AND SyncStatus = 0;";
         var affected = await conn.ExecuteAsync(sql, new { Key = saleIdOrIdempotencyKey });
+        // PurgeOldSyncedAsync clears cancelled sales by SyncedAtUtc as well, so the cancel time is
+        // kept there.
+        if (affected > 0) await conn.ExecuteAsync("UPDATE OutboxSales SET SyncedAtUtc = @Now WHERE IdempotencyKey = @Key;", new { Key = saleIdOrIdempotencyKey, Now = DateTime.UtcNow.ToString("O") });
         return affected > 0;
     }
 
