@@ -90,7 +90,7 @@ public class ServerState
     }
 
     public static ServerState Load(string seedPath)
-        => new(JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedPath), JsonSerializerOptions.Web)!);
+        => new(JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedPath), new JsonSerializerOptions(JsonSerializerOptions.Web) { ReadCommentHandling = JsonCommentHandling.Skip })!);
 
     public VersionInfo Version => _data.Version;
 
