@@ -158,52 +158,47 @@ public class ServerState
         }
     }
 
-    public object TopUp(TopUpBody body)
+    public object TopUp(TopUpBody body) => ChangeBalance(body.SubjectId, body.CardUid, body.Amount, (person, previous) => new
+    {
+        success = true,
+        message = "Bakiye yüklendi.",
+        receiptNo = NextReceiptNo("TOP"),
+        previousBalance = previous,
+        topUpAmount = body.Amount,
+        newBalance = person.Balance,
+        customerName = person.FullName,
+        paymentMethod = body.PaymentMethod ?? "",
+        timestamp = DateTime.Now.ToString("s")
+    });
+
+    public object Deduct(DeductBody body) => ChangeBalance(body.SubjectId, body.CardUid, -body.Amount, (person, previous) => new
+    {
+        success = true,
+        message = "Bakiye düşüldü.",
+        receiptNo = NextReceiptNo("DUS"),
+        previousBalance = previous,
+        deductAmount = body.Amount,
+        newBalance = person.Balance,
+        customerName = person.FullName,
+        reason = body.Reason ?? "",
+        timestamp = DateTime.Now.ToString("s")
+    });
+
+    /// <summary>
+    /// Moves the person's balance by delta and answers with the balance it had before; a deduct
+    /// above the balance is refused and changes nothing.
+    /// </summary>
+    private object ChangeBalance(Guid subjectId, string? cardUid, decimal delta, Func<Person, decimal, object> answer)
     {
         lock (_lock)
         {
-            var person = FindPerson(body.SubjectId, body.CardUid);
+            var person = FindPerson(subjectId, cardUid);
             if (person == null) return new { success = false, message = "Kişi bulunamadı." };
+            if (delta < 0 && -delta > person.Balance) return new { success = false, message = "Yetersiz bakiye." };
 
             var previous = person.Balance;
-            Move(person, body.Amount);
-            return new
-            {
-                success = true,
-                message = "Bakiye yüklendi.",
-                receiptNo = NextReceiptNo("TOP"),
-                previousBalance = previous,
-                topUpAmount = body.Amount,
-                newBalance = person.Balance,
-                customerName = person.FullName,
-                paymentMethod = body.PaymentMethod ?? "",
-                timestamp = DateTime.Now.ToString("s")
-            };
-        }
-    }
-
-    public object Deduct(DeductBody body)
-    {
-        lock (_lock)
-        {
-            var person = FindPerson(body.SubjectId, body.CardUid);
-            if (person == null) return new { success = false, message = "Kişi bulunamadı." };
-            if (body.Amount > person.Balance) return new { success = false, message = "Yetersiz bakiye." };
-
-            var previous = person.Balance;
-            Move(person, -body.Amount);
-            return new
-            {
-                success = true,
-                message = "Bakiye düşüldü.",
-                receiptNo = NextReceiptNo("DUS"),
-                previousBalance = previous,
-                deductAmount = body.Amount,
-                newBalance = person.Balance,
-                customerName = person.FullName,
-                reason = body.Reason ?? "",
-                timestamp = DateTime.Now.ToString("s")
-            };
+            Move(person, delta);
+            return answer(person, previous);
         }
     }
 
