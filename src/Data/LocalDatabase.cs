@@ -23,6 +23,7 @@ namespace MitaRix.DesktopPos.Data
         {
             Dapper.SqlMapper.AddTypeHandler(new SqliteGuidTypeHandler());
             Dapper.SqlMapper.AddTypeHandler(new SqliteNullableGuidTypeHandler());
+            Dapper.SqlMapper.AddTypeHandler(new SqliteDecimalTypeHandler());
         }
 
         /// <summary>
@@ -233,6 +234,23 @@ namespace MitaRix.DesktopPos.Data
             if (value is byte[] b) return new Guid(b);
             if (value is Guid guid) return guid;
             return null;
+        }
+    }
+
+    public class SqliteDecimalTypeHandler : Dapper.SqlMapper.TypeHandler<decimal>
+    {
+        public override void SetValue(System.Data.IDbDataParameter parameter, decimal value)
+        {
+            parameter.Value = value;
+        }
+
+        /// <summary>
+        /// A DECIMAL column keeps whole values as INTEGER and the others as REAL, so rows of one
+        /// query can differ in storage class; each value is converted on its own.
+        /// </summary>
+        public override decimal Parse(object? value)
+        {
+            return Convert.ToDecimal(value, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }

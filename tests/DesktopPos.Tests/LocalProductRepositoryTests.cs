@@ -8,7 +8,7 @@ public class LocalProductRepositoryTests
     private static readonly CategoryModel Food = new() { Id = Guid.NewGuid(), Name = "Yiyecek" };
     private static readonly CategoryModel Drinks = new() { Id = Guid.NewGuid(), Name = "İçecek" };
     private static readonly ProductModel Toast = new() { Id = Guid.NewGuid(), CategoryId = Food.Id, CategoryName = Food.Name, Name = "Kaşarlı Tost", Price = 35m, Barcode = "8690000000011", StockCode = "TST-01", StockQuantity = 40, TrackStock = true };
-    private static readonly ProductModel Water = new() { Id = Guid.NewGuid(), CategoryId = Drinks.Id, CategoryName = Drinks.Name, Name = "Su 500 ml", Price = 10m, Barcode = "8690000000035", StockCode = "SU-500", StockQuantity = 120, TrackStock = true };
+    private static readonly ProductModel Water = new() { Id = Guid.NewGuid(), CategoryId = Drinks.Id, CategoryName = Drinks.Name, Name = "Su 500 ml", Price = 12.25m, Barcode = "8690000000035", StockCode = "SU-500", StockQuantity = 120, TrackStock = true };
     private static readonly ProductModel Cola = new() { Id = Guid.NewGuid(), CategoryId = Drinks.Id, CategoryName = Drinks.Name, Name = "Kola 330 ml", Price = 30m, Barcode = "8690000000042", StockCode = "KOL-330", StockQuantity = 24, TrackStock = true };
 
     private static async Task<LocalProductRepository> CatalogueAsync(TempAppData appData)
@@ -37,7 +37,7 @@ public class LocalProductRepositoryTests
         using var appData = await TempAppData.CreateAsync();
         var repo = await CatalogueAsync(appData);
 
-        Assert.Equal(new[] { "Kola 330 ml", "Su 500 ml" }, (await repo.GetProductsAsync(Drinks.Id)).Select(p => p.Name));
+        Assert.Equal(new[] { ("Kola 330 ml", 30m), ("Su 500 ml", 12.25m) }, (await repo.GetProductsAsync(Drinks.Id)).Select(p => (p.Name, p.Price)));
         Assert.Equal(new[] { Cola.Id }, (await repo.GetProductsAsync(Drinks.Id, "kol")).Select(p => p.Id));
         Assert.Equal(new[] { Toast.Id }, (await repo.GetProductsAsync(null, "TST")).Select(p => p.Id));
         Assert.Equal(3, (await repo.GetProductsAsync(Guid.Empty)).Count);

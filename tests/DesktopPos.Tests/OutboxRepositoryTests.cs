@@ -55,6 +55,23 @@ public class OutboxRepositoryTests
     }
 
     [Fact]
+    public async Task PendingTopUpsAndSalesComeBackWithWholeAndFractionalAmounts()
+    {
+        using var appData = await TempAppData.CreateAsync();
+        var outbox = new OutboxRepository(appData.Database);
+        // SQLite keeps 10 as an integer and -5.5 as a real in the same DECIMAL column.
+        await outbox.QueueTopUpAsync(TopUp(Guid.NewGuid(), 10m));
+        await outbox.QueueTopUpAsync(TopUp(Guid.NewGuid(), -5.5m));
+        await outbox.QueueSaleAsync(Sale(DateTime.UtcNow.AddMinutes(-1), total: 35m));
+        await outbox.QueueSaleAsync(Sale(DateTime.UtcNow, total: 12.25m));
+
+        Assert.Equal(new[] { -5.5m, 10m }, (await outbox.GetPendingTopUpsAsync()).Select(t => t.Amount).Order());
+        var sales = await outbox.GetPendingSalesAsync();
+        Assert.Equal(new[] { 35m, 12.25m }, sales.Select(s => s.TotalAmount));
+        Assert.Equal(new[] { 35m, 12.25m }, sales.Select(s => Assert.Single(s.Items).UnitPrice));
+    }
+
+    [Fact]
     public async Task CancelPendingSaleCancelsOnlyAPendingSale()
     {
         using var appData = await TempAppData.CreateAsync();
