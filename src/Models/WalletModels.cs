@@ -17,6 +17,7 @@ public class WalletInquiryModel
     public string? SubjectType { get; set; }
     public string? TypeLabel { get; set; }
     public string FullName { get; set; } = string.Empty;
+    public int SchoolNumber { get; set; }
     public string Identifier { get; set; } = string.Empty;
     public string ClassName { get; set; } = string.Empty;
     public string CardUid { get; set; } = string.Empty;

@@ -182,6 +182,7 @@ namespace MitaRix.DesktopPos.Services
                                     SubjectType = remoteAccount.SubjectType ?? "Student",
                                     TypeLabel = remoteAccount.SubjectType == "Staff" ? "Personel" : "Öğrenci",
                                     FullName = remoteAccount.FullName,
+                                    SchoolNumber = remoteAccount.SchoolNumber,
                                     ClassName = remoteAccount.ClassName,
                                     NfcCardUid = string.IsNullOrWhiteSpace(remoteAccount.CardUid) ? cleanCode : remoteAccount.CardUid,
                                     CachedBalance = remoteAccount.Balance,

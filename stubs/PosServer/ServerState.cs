@@ -118,6 +118,7 @@ public class ServerState
                 subjectType = person.SubjectType,
                 typeLabel = person.TypeLabel,
                 fullName = person.FullName,
+                schoolNumber = person.SchoolNumber,
                 identifier = person.Identifier,
                 className = person.ClassName ?? (person.IsStaff ? "Okul Personeli" : "Belirtilmemiş"),
                 cardUid = person.NfcCardUid ?? "",

@@ -21,7 +21,7 @@ public class LocalStudentRepositoryTests
             var found = await repo.FindStudentAsync(query);
             Assert.NotNull(found);
             Assert.Equal(ayse.Id, found!.SubjectId);
-            Assert.Equal("Okul No: 1042", found.Identifier);
+            Assert.Equal(("Okul No: 1042", 1042), (found.Identifier, found.SchoolNumber));
             Assert.Equal(85.5m, found.Balance);
             Assert.Equal(40m, found.RemainingDailyLimit);
             var product = Assert.Single(found.BlockedProducts);

@@ -14,7 +14,7 @@ public class PosApiServiceTests
         var byCard = await api.InquiryAsync("04a10f2b");
         Assert.True(byCard!.Found);
         Assert.Equal("Ayşe Yılmaz", byCard.FullName);
-        Assert.Equal("Okul No: 1042", byCard.Identifier);
+        Assert.Equal(("Okul No: 1042", 1042), (byCard.Identifier, byCard.SchoolNumber));
         Assert.Equal(150m, byCard.Balance);
         Assert.Equal("Kola 330 ml", Assert.Single(byCard.BlockedProducts).ProductName);
 

@@ -237,6 +237,7 @@ namespace MitaRix.DesktopPos.Data.Repositories
                 SubjectType = subType,
                 SubjectId = studentId,
                 FullName = row.FullName,
+                SchoolNumber = Convert.ToInt32(row.SchoolNumber),
                 Identifier = subType != "Staff" ? $"Okul No: {row.SchoolNumber}" : (string)row.ClassName ?? "Personel",
                 ClassName = (string)row.ClassName ?? (subType == "Staff" ? "Okul Personeli" : "Belirtilmemiş"),
                 CardUid = row.NfcCardUid ?? "",
