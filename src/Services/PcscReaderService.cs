@@ -114,6 +114,14 @@ namespace MitaRix.DesktopPos.Services
                     // A size of 1 or less means an empty multi-string, i.e. no readers attached.
                     if (result != 0 || bufferSize <= 1)
                     {
+                        // A listing error, e.g. after the reader service stopped or restarted,
+                        // leaves the context unusable, so it is released and the next pass
+                        // re-establishes it.
+                        if (result != 0)
+                        {
+                            SCardReleaseContext(hContext);
+                            hContext = IntPtr.Zero;
+                        }
                         await Task.Delay(1500, ct);
                         continue;
                     }

@@ -90,9 +90,10 @@ public class SyncEngine : ISyncEngine
             }
         };
         
+        // Like the timer, this starts a round only between Start and Stop.
         _networkWatcher.ConnectivityChanged += async (isOnline) =>
         {
-            if (isOnline && !IsSyncing)
+            if (isOnline && !IsSyncing && _syncTimer.IsEnabled)
             {
                 await SyncNowAsync();
             }
@@ -149,8 +150,9 @@ public class SyncEngine : ISyncEngine
         {
             // This runs on failure too, so PendingCount includes rows marked synced before an
             // exception. IsSyncing is cleared last, so SyncStateChanged(false) fires after the
-            // count update.
-            await RefreshPendingCountAsync();
+            // count update. A failed count query keeps the last count, so IsSyncing is still
+            // cleared and nothing escapes to the callers.
+            try { await RefreshPendingCountAsync(); } catch { }
             IsSyncing = false;
         }
     }

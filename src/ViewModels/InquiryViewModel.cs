@@ -125,9 +125,13 @@ public class InquiryViewModel : ObservableObject
         // copied, so the rest of the displayed result stays as first loaded.
         _syncEngine.StudentsUpdated += async () =>
         {
-            if (InquiryResult != null)
+            // The result is read once, since the screen may reset it while this runs, and a failed
+            // lookup only drops this refresh: an exception would end the program here.
+            var shown = InquiryResult;
+            if (shown != null)
             {
-                var refreshed = await _studentRepo.FindStudentByIdAsync(InquiryResult.SubjectId);
+                WalletInquiryModel? refreshed = null;
+                try { refreshed = await _studentRepo.FindStudentByIdAsync(shown.SubjectId); } catch { }
                 if (refreshed != null)
                 {
                     // The handler may run off the UI thread after the await, so the update is
@@ -336,9 +340,9 @@ public class InquiryViewModel : ObservableObject
 
             if (_networkWatcher.IsOnline)
             {
-                // Unlike the card lookup, an exception here is not caught locally, so the outer
-                // handler shows an error and the local copy is not tried.
-                result = await _apiService.InquiryAsync(customer.Identifier, customer.Id, customer.SubjectType);
+                // As in the card lookup, a failed online lookup is treated as not found so the local
+                // copy is still tried.
+                try { result = await _apiService.InquiryAsync(customer.Identifier, customer.Id, customer.SubjectType); } catch { result = null; }
             }
 
             if (result == null || !result.Found)

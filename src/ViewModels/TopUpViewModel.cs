@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using MitaRix.DesktopPos.Data.Repositories;
@@ -284,9 +285,13 @@ namespace MitaRix.DesktopPos.ViewModels
             // Sync external balance updates
             _syncEngine.StudentsUpdated += async () =>
             {
-                if (IdentifiedCustomer != null)
+                // The customer is read once, since the screen may reset it while this runs, and a
+                // failed lookup only drops this refresh: an exception would end the program here.
+                var shown = IdentifiedCustomer;
+                if (shown != null)
                 {
-                    var refreshed = await _studentRepo.FindStudentByIdAsync(IdentifiedCustomer.SubjectId);
+                    WalletInquiryModel? refreshed = null;
+                    try { refreshed = await _studentRepo.FindStudentByIdAsync(shown.SubjectId); } catch { }
                     if (refreshed != null)
                     {
                         // The sync event may fire off the UI thread, so the bound properties are
@@ -460,8 +465,9 @@ namespace MitaRix.DesktopPos.ViewModels
                 WalletInquiryModel? customer = null;
                 if (_networkWatcher.IsOnline)
                 {
-                    // Fetch the exact balance for the selected account
-                    customer = await _apiService.InquiryAsync(candidate.Identifier, candidate.Id, candidate.SubjectType);
+                    // Fetch the exact balance for the selected account. A failure is swallowed so
+                    // that the local record is still tried.
+                    try { customer = await _apiService.InquiryAsync(candidate.Identifier, candidate.Id, candidate.SubjectType); } catch { customer = null; }
                 }
 
                 // The local record is looked up by Id when the online inquiry was skipped, failed
@@ -543,17 +549,20 @@ namespace MitaRix.DesktopPos.ViewModels
                 };
 
                 TopUpResponse? response = null;
-                if (_networkWatcher.IsOnline)
+                bool offline = !_networkWatcher.IsOnline;
+                if (!offline)
                 {
                     try
                     {
                         response = await _apiService.TopUpAsync(request);
                     }
-                    catch
+                    catch (HttpRequestException ex) when (ex.HttpRequestError is HttpRequestError.ConnectionError or HttpRequestError.NameResolutionError)
                     {
-                        // Any exception from the online call is treated like being offline, and
-                        // the operation is queued locally instead.
-                        response = null; // Fallback to offline mode inside catch
+                        // Only a request that never reached the server is treated like being
+                        // offline and queued locally. Any other failure (a timeout, a lost or
+                        // unreadable answer) may have been applied, so it goes to the catch below
+                        // and nothing is queued.
+                        offline = true;
                     }
                 }
 
@@ -569,6 +578,8 @@ namespace MitaRix.DesktopPos.ViewModels
 
                     IdentifiedCustomer.Balance = response.NewBalance;
                     OnPropertyChanged(nameof(IdentifiedCustomer));
+                    OnPropertyChanged(nameof(EstimatedNewBalance));
+                    OnPropertyChanged(nameof(FormattedEstimatedNewBalance));
 
                     // The local cache is adjusted by the entered amount, not set to
                     // response.NewBalance. It only matches the server if the server applied
@@ -578,6 +589,12 @@ namespace MitaRix.DesktopPos.ViewModels
                     StatusMessage = "✓ Başarılı! " + response.FormattedTopUpAmount + " yüklendi. Yeni bakiye: " + response.FormattedNewBalance;
                     IsErrorMessage = false;
                     IsReceiptModalOpen = _settings.ShowReceiptModal;
+                }
+                else if (!offline)
+                {
+                    // The server answered and refused it, so nothing is queued or changed.
+                    StatusMessage = "Bakiye yüklenemedi: " + (response?.Message ?? "Sunucu işlemi reddetti.");
+                    IsErrorMessage = true;
                 }
                 else
                 {
@@ -641,6 +658,8 @@ namespace MitaRix.DesktopPos.ViewModels
                     // PreviousBalance keeps the pre-operation value.
                     IdentifiedCustomer.Balance = newBalance;
                     OnPropertyChanged(nameof(IdentifiedCustomer));
+                    OnPropertyChanged(nameof(EstimatedNewBalance));
+                    OnPropertyChanged(nameof(FormattedEstimatedNewBalance));
 
                     StatusMessage = "✓ Çevrimdışı Kaydedildi! Yeni bakiye: " + offlineResponse.FormattedNewBalance + " (Kuyrukta)";
                     IsErrorMessage = false;
@@ -704,15 +723,17 @@ namespace MitaRix.DesktopPos.ViewModels
                 };
 
                 DeductResponse? response = null;
-                if (_networkWatcher.IsOnline)
+                bool offline = !_networkWatcher.IsOnline;
+                if (!offline)
                 {
                     try
                     {
                         response = await _apiService.DeductAsync(request);
                     }
-                    catch
+                    catch (HttpRequestException ex) when (ex.HttpRequestError is HttpRequestError.ConnectionError or HttpRequestError.NameResolutionError)
                     {
-                        response = null;
+                        // As in the top-up: only a request that never reached the server is queued.
+                        offline = true;
                     }
                 }
 
@@ -728,6 +749,8 @@ namespace MitaRix.DesktopPos.ViewModels
 
                     IdentifiedCustomer.Balance = response.NewBalance;
                     OnPropertyChanged(nameof(IdentifiedCustomer));
+                    OnPropertyChanged(nameof(EstimatedNewBalance));
+                    OnPropertyChanged(nameof(FormattedEstimatedNewBalance));
 
                     // The amount is passed negated, so the same adjust method serves both
                     // directions.
@@ -736,6 +759,11 @@ namespace MitaRix.DesktopPos.ViewModels
                     StatusMessage = "✓ Başarılı! " + response.FormattedDeductAmount + " düşürüldü. Yeni bakiye: " + response.FormattedNewBalance;
                     IsErrorMessage = false;
                     IsReceiptModalOpen = _settings.ShowReceiptModal;
+                }
+                else if (!offline)
+                {
+                    StatusMessage = "Bakiye düşürülemedi: " + (response?.Message ?? "Sunucu işlemi reddetti.");
+                    IsErrorMessage = true;
                 }
                 else
                 {
@@ -788,6 +816,8 @@ namespace MitaRix.DesktopPos.ViewModels
                     // the receipt keeps the pre-deduct value.
                     IdentifiedCustomer.Balance = newBalance;
                     OnPropertyChanged(nameof(IdentifiedCustomer));
+                    OnPropertyChanged(nameof(EstimatedNewBalance));
+                    OnPropertyChanged(nameof(FormattedEstimatedNewBalance));
 
                     StatusMessage = "✓ Çevrimdışı Kaydedildi! Kalan bakiye: " + offlineResponse.FormattedNewBalance + " (Kuyrukta)";
                     IsErrorMessage = false;

@@ -2,7 +2,8 @@
  * Stand-in for a device: the PC/SC card reader (winscard.dll), not the real library.
  * It exports the calls PcscReaderService imports, with the argument sizes of its DllImports, for
  * one reader. StandInPlaceCard puts a card (its UID bytes) on the reader or, with no bytes, takes
- * it off. Linux builds it as winscard.dll.so, a name .NET probes for "winscard.dll".
+ * it off. StandInRestartService restarts the reader service, so contexts made before it stop
+ * working. Linux builds it as winscard.dll.so, a name .NET probes for "winscard.dll".
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -24,7 +25,8 @@ static uint8_t card_uid[10];
 static int32_t card_length;
 /* Grows with every card placed, so a handle to a card that was taken off stops working. */
 static uintptr_t card_number;
-static int context;
+/* The context handle is the service's run number; a restart makes older handles invalid. */
+static uintptr_t service_run = 1;
 
 void StandInPlaceCard(const uint8_t *uid, int32_t length)
 {
@@ -35,22 +37,29 @@ void StandInPlaceCard(const uint8_t *uid, int32_t length)
     pthread_mutex_unlock(&lock);
 }
 
+void StandInRestartService(void)
+{
+    pthread_mutex_lock(&lock);
+    service_run++;
+    pthread_mutex_unlock(&lock);
+}
+
 int32_t SCardEstablishContext(uint32_t scope, void *reserved1, void *reserved2, void **context_out)
 {
     (void)scope; (void)reserved1; (void)reserved2;
-    *context_out = &context;
+    *context_out = (void *)service_run;
     return SCARD_S_SUCCESS;
 }
 
 int32_t SCardReleaseContext(void *context_handle)
 {
-    return context_handle == &context ? SCARD_S_SUCCESS : SCARD_E_INVALID_HANDLE;
+    return (uintptr_t)context_handle == service_run ? SCARD_S_SUCCESS : SCARD_E_INVALID_HANDLE;
 }
 
 int32_t SCardListReadersA(void *context_handle, const char *groups, char *readers, int32_t *length)
 {
     (void)groups;
-    if (context_handle != &context) return SCARD_E_INVALID_HANDLE;
+    if ((uintptr_t)context_handle != service_run) return SCARD_E_INVALID_HANDLE;
     int32_t needed = (int32_t)sizeof(reader_names);
     if (readers != NULL)
     {
@@ -64,7 +73,7 @@ int32_t SCardListReadersA(void *context_handle, const char *groups, char *reader
 int32_t SCardConnectA(void *context_handle, const char *reader, uint32_t share_mode, uint32_t protocols, void **card_out, uint32_t *active_protocol)
 {
     (void)share_mode; (void)protocols;
-    if (context_handle != &context) return SCARD_E_INVALID_HANDLE;
+    if ((uintptr_t)context_handle != service_run) return SCARD_E_INVALID_HANDLE;
     if (strcmp(reader, reader_names) != 0) return SCARD_E_UNKNOWN_READER;
     pthread_mutex_lock(&lock);
     int32_t result = SCARD_E_NO_SMARTCARD;

@@ -29,4 +29,23 @@ public class PcscReaderServiceTests
         Assert.DoesNotContain(events.Skip(1), e => e.At - first.At < TimeSpan.FromSeconds(1.5));
         Assert.DoesNotContain(events, e => e.Uid != "04A10F" || e.At > stoppedAt);
     }
+
+    [Fact]
+    public async Task CardIsFoundAgainAfterTheReaderServiceRestarts()
+    {
+        StandInDevices.PlaceCard();
+        using var reader = new PcscReaderService();
+        var events = new ConcurrentQueue<string>();
+        reader.CardDetected += events.Enqueue;
+        reader.Start();
+        await Task.Delay(500);
+
+        StandInDevices.RestartReaderService();
+        StandInDevices.PlaceCard(0x7F, 0x3E, 0x9A, 0x10);
+        await StandInServer.WaitUntilAsync(() => !events.IsEmpty);
+        reader.Stop();
+        StandInDevices.PlaceCard();
+
+        Assert.Equal("7F3E9A10", events.First());
+    }
 }

@@ -10,6 +10,12 @@ public static class StandInDevices
     [DllImport("winscard.dll")]
     private static extern void StandInPlaceCard(byte[]? uid, int length);
 
+    /// <summary>
+    /// Restarts the reader service, so the contexts made before it stop working.
+    /// </summary>
+    [DllImport("winscard.dll", EntryPoint = "StandInRestartService")]
+    public static extern void RestartReaderService();
+
     [DllImport("winspool.drv")]
     private static extern int StandInLastJob(byte[]? buffer, int capacity);
 
