@@ -322,12 +322,12 @@ namespace MitaRix.DesktopPos.ViewModels
         public void HandleHardwareCustomerScanned(WalletInquiryModel customer)
         {
             // Ensure we are on the UI thread
-            var dispatcher = System.Windows.Application.Current;
+            var app = System.Windows.Application.Current;
             // If called from a non-UI thread, the method re-enters itself on the dispatcher and
             // returns. The second call then passes this check.
-            if (dispatcher != null && !dispatcher.Dispatcher.CheckAccess())
+            if (app != null && !app.Dispatcher.CheckAccess())
             {
-                dispatcher.Dispatcher.Invoke(() => HandleHardwareCustomerScanned(customer));
+                app.Dispatcher.Invoke(() => HandleHardwareCustomerScanned(customer));
                 return;
             }
 
