@@ -67,7 +67,6 @@ public class InquiryViewModel : ObservableObject
 
     private ObservableCollection<CustomerSearchResult> _searchResults = new();
 
-    // ─── 3. İSİM/SOYİSİM ARAMA İÇİN EKLENEN ÖZELLİKLER ───
     public ObservableCollection<CustomerSearchResult> SearchResults
     {
         get => _searchResults;
@@ -271,7 +270,7 @@ public class InquiryViewModel : ObservableObject
                 // Sonucu engelli ürünleriyle birlikte yerel önbelleğe kaydet
                 try { 
 
-                    var d = new LocalStudentDto
+                    var localDto = new LocalStudentDto
                 {
                     Id = result.SubjectId,
                     SubjectType = result.SubjectType ?? "Student",
@@ -286,7 +285,7 @@ public class InquiryViewModel : ObservableObject
                 };
                     // A missing blocked-product list is stored as empty, so the entry for this
                     // subject is always written.
-                    await _studentRepo.UpsertStudentsAsync([d], new Dictionary<Guid, List<BlockedProductInfo>>
+                    await _studentRepo.UpsertStudentsAsync([localDto], new Dictionary<Guid, List<BlockedProductInfo>>
                 {
                     { result.SubjectId, result.BlockedProducts ?? new List<BlockedProductInfo>() }
                 });
@@ -358,7 +357,7 @@ public class InquiryViewModel : ObservableObject
 
                 // Seçilen kişiyi engelli ürünleriyle birlikte yerel önbelleğe kaydet
                 try { 
-                    var d = new LocalStudentDto
+                    var localDto = new LocalStudentDto
                 {
                     Id = result.SubjectId,
                     SubjectType = result.SubjectType ?? "Student",
@@ -371,7 +370,7 @@ public class InquiryViewModel : ObservableObject
                     DailySpendingLimit = result.DailyLimit,
                     UpdatedAtUtc = DateTime.UtcNow.ToString("O")
                 };
-                await _studentRepo.UpsertStudentsAsync([d], new Dictionary<Guid, List<BlockedProductInfo>>
+                await _studentRepo.UpsertStudentsAsync([localDto], new Dictionary<Guid, List<BlockedProductInfo>>
                 {
                     { result.SubjectId, result.BlockedProducts ?? new List<BlockedProductInfo>() }
                 });
