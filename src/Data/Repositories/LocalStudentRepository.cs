@@ -42,13 +42,13 @@ namespace MitaRix.DesktopPos.Data.Repositories
                 var subLabel = (string)r.TypeLabel ?? (subType == "Staff" ? "Personel" : "Öğrenci");
                 // SchoolNumber may come back as a long from SQLite, so it is converted rather than
                 // cast directly.
-                var schoolNum = (int)Convert.ToInt32(r.SchoolNumber);
-                var sub = $"Okul No: {schoolNum}";
+                int schoolNum = Convert.ToInt32(r.SchoolNumber);
+                var identifier = $"Okul No: {schoolNum}";
                 // For staff, the class name, or "Personel" when it is null, takes the place of the
                 // school number.
                 if (subType == "Staff")
                 {
-                    sub = (string)r.ClassName ?? "Personel";
+                    identifier = (string)r.ClassName ?? "Personel";
                 }
 
                 list.Add(new CustomerSearchResult
@@ -57,7 +57,7 @@ namespace MitaRix.DesktopPos.Data.Repositories
                     SubjectType = subType,
                     TypeLabel = subLabel,
                     FullName = (string)r.FullName,
-                    Identifier = sub,
+                    Identifier = identifier,
                     SubDetail = (string)r.ClassName ?? (subType == "Staff" ? "Okul Personeli" : "Sınıf Belirtilmemiş"),
                     CardUid = (string)r.NfcCardUid ?? "",
                     Balance = (decimal)r.CachedBalance
